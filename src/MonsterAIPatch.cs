@@ -308,9 +308,9 @@ namespace TorvaNex
             {
                 if (__instance == null || __result == null) return;
 
-                if (!ThreatManager.s_huntModeActive)
+                if (ThreatManager.s_huntModeActive)
                 {
-                    return; // Only applies while Hunt Mode is active
+                    return; // In Hunt Mode companions keep fleeing targets
                 }
 
                 if (s_characterField == null) return;

@@ -78,14 +78,17 @@ namespace TorvaNex
             s_isConfigSynced = true;
             
             ContextManager.RefreshFleeBlacklist();
+            ThreatManager.RefreshCombatCompanionsSet();
         }
 
         public static void ResetConfigToLocal()
         {
             // The synced fields are kept, not cleared. A later override replaces all of them.
-            // Refreshing afterwards rebuilds the blacklist from the local value.
+            // Refreshing afterwards rebuilds the blacklist and the combat-companion set from the
+            // local values.
             s_isConfigSynced = false;
             ContextManager.RefreshFleeBlacklist();
+            ThreatManager.RefreshCombatCompanionsSet();
         }
     }
 }
