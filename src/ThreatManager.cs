@@ -57,14 +57,15 @@ namespace TorvaNex
                 return 99999f;
 
             float maxHp = player.GetMaxHealth();
-            // The timer and last max HP are shared by all players, so a call for one player can
-            // reset them for the others. Only this player's entry is dropped, forcing a recompute
-            // after 3 seconds or a max HP change of more than 1.
-            if (Time.time - s_lastCacheTime > 3.0f || Mathf.Abs(maxHp - s_lastCachedMaxHp) > 1.0f)
+            // Each player has their own timer and last max HP. Only this player's entry is dropped,
+            // forcing a recompute after 3 seconds or a max HP change of more than 1.
+            s_lastCacheTime.TryGetValue(player, out float lastCacheTime);
+            s_lastCachedMaxHp.TryGetValue(player, out float lastCachedMaxHp);
+            if (Time.time - lastCacheTime > 3.0f || Mathf.Abs(maxHp - lastCachedMaxHp) > 1.0f)
             {
                 s_staticThreatCache.Remove(player);
-                s_lastCacheTime = Time.time;
-                s_lastCachedMaxHp = maxHp;
+                s_lastCacheTime[player] = Time.time;
+                s_lastCachedMaxHp[player] = maxHp;
             }
 
             // Only the static part is cached. Health, stamina and status effects are applied fresh
@@ -598,8 +599,8 @@ namespace TorvaNex
         }
 
         private static readonly Dictionary<Player, float> s_staticThreatCache = new Dictionary<Player, float>();
-        private static float s_lastCacheTime = 0f;
-        private static float s_lastCachedMaxHp = 0f;
+        private static readonly Dictionary<Player, float> s_lastCacheTime = new Dictionary<Player, float>();
+        private static readonly Dictionary<Player, float> s_lastCachedMaxHp = new Dictionary<Player, float>();
         private static System.Collections.Generic.HashSet<string> s_combatCompanionsSet = null;
     }
 }

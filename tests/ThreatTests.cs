@@ -34,6 +34,15 @@ namespace TorvaNex.Tests
 
             player.GetSkills().RaiseSkill(Skills.SkillType.Swords, 10f);
             Assert.Equal(146.6, ThreatManager.CalculatePlayerThreat(player), 3);
+
+            // A weapon picked up shows after 3 seconds, though another player with the same max
+            // HP is computed first.
+            Player other = world.AddPlayer(100f);
+            ThreatManager.CalculatePlayerThreat(other);
+            player.GetInventory().AddItem(Item(Skills.SkillType.Swords, damage: 40f), 1, 0);
+            Time.time += 3.5f;
+            ThreatManager.CalculatePlayerThreat(other);
+            Assert.Equal(156.6, ThreatManager.CalculatePlayerThreat(player), 3);
         }
 
         [Fact]
