@@ -87,9 +87,9 @@ namespace TorvaNex
                 {
                     if (other != null && other.IsBoss())
                     {
-                        float distToPlayer = Vector3.Distance(enemy.transform.position, other.transform.position);
+                        float distToBoss = Vector3.Distance(enemy.transform.position, other.transform.position);
                         // Fixed 100 m, measured from the enemy to the boss and not configurable.
-                        if (distToPlayer < 100f)
+                        if (distToBoss < 100f)
                         {
                             return false;
                         }

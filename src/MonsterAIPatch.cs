@@ -135,11 +135,11 @@ namespace TorvaNex
                 if (znv != null && !znv.IsOwner()) return true;
 
                 // Crown Mode Override: non-boss enemies flee from Crown holders
-                Player localPlayer = GetClosestPlayer(character.transform.position, SyncedConfig.MultiplayerRange);
-                if (localPlayer != null && localPlayer.InCrownMode() && !character.IsBoss() && character.GetFaction() != Character.Faction.Boss)
+                Player closestPlayer = GetClosestPlayer(character.transform.position, SyncedConfig.MultiplayerRange);
+                if (closestPlayer != null && closestPlayer.InCrownMode() && !character.IsBoss() && character.GetFaction() != Character.Faction.Boss)
                 {
                     ProvocationManager.SetProvoked(character, false);
-                    return ExecuteFlee(__instance, character, dt, localPlayer.transform.position);
+                    return ExecuteFlee(__instance, character, dt, closestPlayer.transform.position);
                 }
 
                 // Provocation Check
@@ -197,7 +197,7 @@ namespace TorvaNex
                 float playerThreat = ThreatManager.CalculateGroupPlayerThreat(character.transform.position, character);
                 // Falls back to this client's player when nobody is in range, so the multiplier
                 // always has a reference.
-                Player referencePlayer = localPlayer != null ? localPlayer : Player.m_localPlayer;
+                Player referencePlayer = closestPlayer != null ? closestPlayer : Player.m_localPlayer;
                 float bossBiomeMult = ThreatManager.GetBossAndBiomeMultiplier(referencePlayer, character);
                 float scaledPlayerThreat = playerThreat * bossBiomeMult;
                 float ratio = courage > 0 ? scaledPlayerThreat / courage : 0f;
@@ -208,15 +208,15 @@ namespace TorvaNex
                 {
                     // With no player in range there is no point to flee from, so vanilla AI runs
                     // even when the ratio is high.
-                    if (localPlayer != null)
+                    if (closestPlayer != null)
                     {
                         // If player is crouching and enemy is not alerted, sneak past
-                        if (localPlayer.IsCrouching() && !__instance.IsAlerted())
+                        if (closestPlayer.IsCrouching() && !__instance.IsAlerted())
                         {
                             ProvocationManager.SetFleeing(character, false);
                             return true;
                         }
-                        return ExecuteFlee(__instance, character, dt, localPlayer.transform.position);
+                        return ExecuteFlee(__instance, character, dt, closestPlayer.transform.position);
                     }
                 }
 

@@ -197,8 +197,8 @@ namespace TorvaNex
                 return 1.0f;
 
             // 1. Calculate Enemy Tier (based on biome of the enemy/encounter)
-            Heightmap.Biome pos = Heightmap.FindBiome(enemy.transform.position);
-            int enemyTier = GetBiomeTier(pos);
+            Heightmap.Biome enemyBiome = Heightmap.FindBiome(enemy.transform.position);
+            int enemyTier = GetBiomeTier(enemyBiome);
 
             // 2. Determine Player Progression Tier
             // Kills
@@ -212,16 +212,16 @@ namespace TorvaNex
                            (player != null && (player.HaveUniqueKey("defeated_yagluth") || player.HaveUniqueKey("defeated_goblinking")));
             bool queenBee = (ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey("defeated_queen")) || (player != null && player.HaveUniqueKey("defeated_queen"));
             bool fader = (ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey("defeated_fader")) || (player != null && player.HaveUniqueKey("defeated_fader"));
-            bool theHativa = (ZoneSystem.instance != null && (ZoneSystem.instance.GetGlobalKey("defeated_frozenking") || ZoneSystem.instance.GetGlobalKey("defeated_kall") || 
-                                                              ZoneSystem.instance.GetGlobalKey("defeated_fimbulbringer") || ZoneSystem.instance.GetGlobalKey("defeated_kallfimbulbringer") || 
-                                                              ZoneSystem.instance.GetGlobalKey("defeated_deepnorth") || ZoneSystem.instance.GetGlobalKey("defeated_north"))) || 
-                              (player != null && (player.HaveUniqueKey("defeated_frozenking") || player.HaveUniqueKey("defeated_kall") || 
-                                                  player.HaveUniqueKey("defeated_fimbulbringer") || player.HaveUniqueKey("defeated_kallfimbulbringer") || 
-                                                  player.HaveUniqueKey("defeated_deepnorth") || player.HaveUniqueKey("defeated_north")));
+            bool deepNorthBoss = (ZoneSystem.instance != null && (ZoneSystem.instance.GetGlobalKey("defeated_frozenking") || ZoneSystem.instance.GetGlobalKey("defeated_kall") || 
+                                                                  ZoneSystem.instance.GetGlobalKey("defeated_fimbulbringer") || ZoneSystem.instance.GetGlobalKey("defeated_kallfimbulbringer") || 
+                                                                  ZoneSystem.instance.GetGlobalKey("defeated_deepnorth") || ZoneSystem.instance.GetGlobalKey("defeated_north"))) || 
+                                  (player != null && (player.HaveUniqueKey("defeated_frozenking") || player.HaveUniqueKey("defeated_kall") || 
+                                                      player.HaveUniqueKey("defeated_fimbulbringer") || player.HaveUniqueKey("defeated_kallfimbulbringer") || 
+                                                      player.HaveUniqueKey("defeated_deepnorth") || player.HaveUniqueKey("defeated_north")));
 
             int playerKillTier = -1;
             // Checked from the highest boss down, so the latest boss defeated sets the tier.
-            if (theHativa) playerKillTier = 7;
+            if (deepNorthBoss) playerKillTier = 7;
             else if (fader) playerKillTier = 6;
             else if (queenBee) playerKillTier = 5;
             else if (yagluth) playerKillTier = 4;
@@ -289,7 +289,7 @@ namespace TorvaNex
             if (yagluth && enemyTier <= 4) bossBaseline += bossStep;
             if (queenBee && enemyTier <= 5) bossBaseline += bossStep;
             if (fader && enemyTier <= 6) bossBaseline += bossStep;
-            if (theHativa && enemyTier <= 7) bossBaseline += bossStep;
+            if (deepNorthBoss && enemyTier <= 7) bossBaseline += bossStep;
 
             // A tier gap of 2 or more raises the boss factor to at least one step per gap tier
             int gap = playerTier - enemyTier;
@@ -301,11 +301,11 @@ namespace TorvaNex
             }
 
             // Biome factor from the tier gap, with a lower floor
-            const float bossBottleneck = 0.1f;
+            const float biomeFactorFloor = 0.1f;
             // This goes negative for large downward gaps and is then held at 0.1. With player tier
             // 0, enemy tier 7 and multiplier 0.2: 1 - 1.4 = -0.4, which becomes 0.1.
             float biomeFactor = 1.0f + (playerTier - enemyTier) * SyncedConfig.BiomeTierDifferenceMultiplier;
-            if (biomeFactor < bossBottleneck) biomeFactor = bossBottleneck;
+            if (biomeFactor < biomeFactorFloor) biomeFactor = biomeFactorFloor;
 
             return bossBaseline * biomeFactor;
         }
