@@ -28,11 +28,11 @@ namespace TorvaNex
                     // Tamed entities (Combat Companions & Livestock) are exempted from the avoidance system
                     if (ThreatManager.IsCombatTamed(__instance))
                     {
-                        __result += $"\n[Odin's Otti] Tamed Companion | System: Exempt";
+                        __result += "\n[Odin's Otti] Tamed Companion | System: Exempt";
                     }
                     else
                     {
-                        __result += $"\n[Odin's Otti] Tamed Livestock | System: Exempt";
+                        __result += "\n[Odin's Otti] Tamed Livestock | System: Exempt";
                     }
                     return;
                 }
@@ -255,7 +255,7 @@ namespace TorvaNex
 
                         return false; // Skip original MonsterAI update
                     }
-                    catch (System.Exception ex)
+                    catch (Exception ex)
                     {
                         if (!s_fleeMethodLoggedError)
                         {
@@ -270,7 +270,7 @@ namespace TorvaNex
                 if (!s_fleeMethodLoggedError)
                 {
                     s_fleeMethodLoggedError = true;
-                    OdinOttiPlugin.Log.LogError($"[Odin's Otti] BaseAI.Flee reflection MethodInfo is null! Falling back to vanilla AI.");
+                    OdinOttiPlugin.Log.LogError("[Odin's Otti] BaseAI.Flee reflection MethodInfo is null! Falling back to vanilla AI.");
                 }
                 ProvocationManager.SetFleeing(character, false);
                 return true;

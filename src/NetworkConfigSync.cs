@@ -16,7 +16,7 @@ namespace TorvaNex
             if (peer == null || peer.m_rpc == null) return;
 
             // This name must match the string passed to rpc.Invoke in SendPeerInfo.
-            peer.m_rpc.Register<ZPackage>("OdinOttiSyncConfig", new Action<ZRpc, ZPackage>(RPC_OdinOttiSyncConfig));
+            peer.m_rpc.Register<ZPackage>("OdinOttiSyncConfig", RPC_OdinOttiSyncConfig);
         }
 
         private static void RPC_OdinOttiSyncConfig(ZRpc rpc, ZPackage pkg)

@@ -74,10 +74,10 @@ namespace TorvaNex
                     return;
                 }
 
-                ProvocationManager.SetProvoked(victim, true);
+                SetProvoked(victim, true);
                 // Provoking also clears fleeing, so a provoked creature is never left in the
                 // fleeing set.
-                ProvocationManager.SetFleeing(victim, false);
+                SetFleeing(victim, false);
                 
                 // Fixed radius, inclusive: a same-faction creature exactly 25 units away is still
                 // provoked.
@@ -95,8 +95,8 @@ namespace TorvaNex
                         {
                             if (Vector3.Distance(nearby.transform.position, victimPos) <= range)
                             {
-                                ProvocationManager.SetProvoked(nearby, true);
-                                ProvocationManager.SetFleeing(nearby, false);
+                                SetProvoked(nearby, true);
+                                SetFleeing(nearby, false);
                             }
                         }
                     }

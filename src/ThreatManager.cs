@@ -28,7 +28,7 @@ namespace TorvaNex
         {
             // Replaces the whole set. Changes to TamedCombatCompanions take effect only after this
             // runs again.
-            s_combatCompanionsSet = new System.Collections.Generic.HashSet<string>();
+            s_combatCompanionsSet = new HashSet<string>();
             var configVal = SyncedConfig.TamedCombatCompanions;
             if (!string.IsNullOrEmpty(configVal))
             {
@@ -487,7 +487,7 @@ namespace TorvaNex
 
                 if (type == typeof(Player)) continue;
 
-                var fields = type.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public);
+                var fields = type.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
                 foreach (var field in fields)
                 {
                     if (field.FieldType == typeof(Inventory))
@@ -601,6 +601,6 @@ namespace TorvaNex
         private static readonly Dictionary<Player, float> s_staticThreatCache = new Dictionary<Player, float>();
         private static readonly Dictionary<Player, float> s_lastCacheTime = new Dictionary<Player, float>();
         private static readonly Dictionary<Player, float> s_lastCachedMaxHp = new Dictionary<Player, float>();
-        private static System.Collections.Generic.HashSet<string> s_combatCompanionsSet = null;
+        private static HashSet<string> s_combatCompanionsSet = null;
     }
 }
