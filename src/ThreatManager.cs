@@ -315,7 +315,7 @@ namespace TorvaNex
             // 1. Armor Rating (Body Armor item scaling)
             float armor = player.GetBodyArmor();
 
-            // Complete & Quickslot Inventory Scanning (Tools / Damage)
+            // Hotbar & Quickslot Inventory Scanning (Tools / Damage)
             var combatItems = ScanHotbarAndQuickslots(player);
 
             // Damage Rating: Highest Weapon Damage only
@@ -380,7 +380,7 @@ namespace TorvaNex
                 }
             }
 
-            // Grind-dilution fix: Only include skills that are within the configurable threshold of the player's highest skill.
+            // Only include skills that are within the configurable threshold of the player's highest skill.
             // This automatically zeroes out "dead" or very low skills (e.g. Swords at 1.0 when Unarmed is at 100.0)
             float skillThreshold = highestSkillLevel * (1f - SyncedConfig.SkillThreshold);
             float sumAppSkills = 0f;
@@ -417,7 +417,7 @@ namespace TorvaNex
 
         private static float ComputeDynamicModifier(Player player)
         {
-            // Create complete health and stamina threat fractions
+            // Health and stamina threat fractions
             float healthFraction = player.GetHealth() / player.GetMaxHealth();
             // Mathf.Lerp clamps its fraction, so half health gives 0.75.
             float healthModifier = Mathf.Lerp(0.5f, 1.0f, healthFraction); // Ranging from 0.5 (near death) to 1.0 (full health)
@@ -428,7 +428,7 @@ namespace TorvaNex
             // Half stamina gives 0.95.
             float staminaModifier = Mathf.Lerp(0.9f, 1.0f, staminaFraction); // Ranging from 0.9 (exhausted) to 1.0 (rested)
 
-            // Complete Status Effects Modifiers
+            // Status Effects Modifiers
             float statusModifier = 1.0f;
             var seman = player.GetSEMan();
             if (seman != null)
